@@ -114,10 +114,8 @@ public class BenchController : MonoBehaviour {
 					if (fps >= 60.0f) {
 						GameObject obj = Instantiate(sphereObj, Vector3.zero, Quaternion.identity);
 						obj.transform.SetParent(root);
-						// The label is set before the increment, so it shows one less than the
-						// number of spheres spawned.
-						drawCallText.text = spawnedSphere.ToString() + " calls to GPU";
 						spawnedSphere ++;
+						drawCallText.text = spawnedSphere.ToString() + " calls to GPU";
 						polycountText.text = ((float)(sphereTriangle * spawnedSphere) / 1000000.0f).ToString("F3") + "M triangles";
 						// The triangle total is spheres times sphereTriangle, e.g. 50 spheres at
 						// 19800 gives 990000, shown as 0.990M.
@@ -321,8 +319,8 @@ public class BenchController : MonoBehaviour {
 		// Month and day have no zero padding, and the suffix is tenths of a second since the scene
 		// loaded, which keeps captures taken on the same day apart.
 		string fileName = System.DateTime.Now.Year.ToString() + System.DateTime.Now.Month.ToString() + System.DateTime.Now.Day.ToString() + "_" + (Time.timeSinceLevelLoad * 10f).ToString("F0");
-		// The file goes in a Screenshots folder next to the data folder; WriteAllBytes throws if
-		// that folder does not exist.
+		// The file goes in a Screenshots folder next to the data folder, created if missing.
+		Directory.CreateDirectory(Application.dataPath + "/../Screenshots/");
 		File.WriteAllBytes(Application.dataPath + "/../Screenshots/" + fileName + ".png", bytes);
 		showCapture.text = "Test Results saved as png image at /Screenshots/" + fileName + ".png";
 		isBusy = false;
