@@ -106,8 +106,7 @@ namespace UnityEngine {
 
 		// Runs the named method at once up to its first yield; Engine.Frame resumes it.
 		public void StartCoroutine(string methodName) {
-			MethodInfo method = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-			Engine.Resume(new Engine.Routine { body = (IEnumerator)method.Invoke(this, null) });
+			Engine.Resume(new Engine.Routine { body = (IEnumerator)Engine.Call(this, methodName) });
 		}
 	}
 
@@ -247,8 +246,9 @@ namespace UnityEngine {
 			routines.Add(routine);
 		}
 
-		private static void Call(MonoBehaviour behaviour, string methodName) {
-			behaviour.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(behaviour, null);
+		// Runs the named method of a behaviour, public or private, where it has one.
+		internal static object Call(MonoBehaviour behaviour, string methodName) {
+			return behaviour.GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(behaviour, null);
 		}
 	}
 }
