@@ -142,7 +142,8 @@ public class BenchController : MonoBehaviour {
 						StartCoroutine("Restart");
 					} else if (testPhase == 3) {
 						// CleanUp and CleanUpForTestResult run at the same time and both destroy
-						// children of root and toggle buttonAvail.
+						// children of root and toggle buttonAvail; CleanUp enables it only once
+						// the results are collected.
 						StartCoroutine("CleanUp");
 						UpdateProgressBar(0.7f, "All Passes Complete");
 						StartCoroutine("CleanUpForTestResult");
@@ -199,8 +200,10 @@ public class BenchController : MonoBehaviour {
 	}
 
 	public IEnumerator Restart () {
+		buttonAvail.interactable = false;
 		spawnedSphere = 0;
 		timer = 0.0f;
+		stopCounter = 0;
 		yield return new WaitForSeconds(1);
 		if (testPhase == 1) {
 			UpdateProgressBar(0.15f, "Clearing Pass (1/3)");
@@ -223,10 +226,11 @@ public class BenchController : MonoBehaviour {
 		}
 		Resources.UnloadUnusedAssets();
 		yield return new WaitForSeconds(1);
-		// The next pass starts only after the scene is cleared, and the per-pass counters carry
-		// over because ClearStats is not called here.
+		// The next pass starts only after the scene is cleared; the slow-frame count starts again,
+		// but the other per-pass counters carry over because ClearStats is not called here.
 		stop = false;
 		started = true;
+		buttonAvail.interactable = true;
 		if (testPhase == 1) {
 			UpdateProgressBar(0.25f, "Second Pass (2/3)");
 		}
@@ -247,6 +251,9 @@ public class BenchController : MonoBehaviour {
 		yield return new WaitForSeconds(1);
 		Resources.UnloadUnusedAssets();
 		yield return new WaitForSeconds(1);
+		while (isBusy) {
+			yield return 0;
+		}
 		buttonAvail.interactable = true;
 	}
 
@@ -272,6 +279,7 @@ public class BenchController : MonoBehaviour {
 
 	public IEnumerator CleanUpForTestResult () {
 		buttonAvail.interactable = false;
+		isBusy = true;
 		yield return new WaitForSeconds(1);
 		UpdateProgressBar(0.8f, "Collecting Results");
 		spawnedSphere = 0;
@@ -291,7 +299,8 @@ public class BenchController : MonoBehaviour {
 		yield return 0;
 		CaptureScreen();
 		UpdateProgressBar(0.9f, "Extracting Results");
-		// Wait for Capture to finish writing the file before the button is enabled again.
+		// Wait for Capture to finish writing the file before the button is enabled again; isBusy
+		// stays set from the start of this coroutine until then.
 		while (isBusy) {
 			yield return 0;
 		}

@@ -97,6 +97,10 @@ public class BenchTests {
 	public void StopClearsTheSceneAndNextStartBeginsAtFirstPass() {
 		BenchController bench = ToTestPanel();
 		Program.Click(bench, "start");
+		// The button is held while the scene is cleared between passes.
+		PlayUntil(bench, () => bench.progressTxt.text == "Clearing Pass (1/3)");
+		Program.Click(bench, "start");
+		Assert.Equal("Clearing Pass (1/3)", bench.progressTxt.text);
 		PlayUntil(bench, () => bench.progressTxt.text == "Second Pass (2/3)" && bench.root.childCount == 10);
 		Program.Click(bench, "start");
 		Assert.Equal("Stopping", bench.btnText.text);
