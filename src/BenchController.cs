@@ -116,7 +116,7 @@ public class BenchController : MonoBehaviour {
 						obj.transform.SetParent(root);
 						spawnedSphere ++;
 						drawCallText.text = spawnedSphere.ToString() + " calls to GPU";
-						polycountText.text = ((float)(sphereTriangle * spawnedSphere) / 1000000.0f).ToString("F3") + "M triangles";
+						polycountText.text = (sphereTriangle * spawnedSphere / 1000000.0f).ToString("F3") + "M triangles";
 						// The triangle total is spheres times sphereTriangle, e.g. 50 spheres at
 						// 19800 gives 990000, shown as 0.990M.
 						polygons[testPhase] = sphereTriangle * spawnedSphere;
@@ -295,7 +295,7 @@ public class BenchController : MonoBehaviour {
 		yield return new WaitForSeconds(1);
 		// Shows the mean of the three pass totals, e.g. 990000, 1188000 and 1386000 average to
 		// 1.188M.
-		_polyText.text = ((float)(polygons[0] + polygons[1] + polygons[2])/ 3.0f / 1000000.0f).ToString("F3") + "M triangles @" + Screen.width.ToString() + " x " + Screen.height.ToString();
+		_polyText.text = ((polygons[0] + polygons[1] + polygons[2]) / 3.0f / 1000000.0f).ToString("F3") + "M triangles @" + Screen.width.ToString() + " x " + Screen.height.ToString();
 		yield return 0;
 		CaptureScreen();
 		UpdateProgressBar(0.9f, "Extracting Results");
@@ -340,7 +340,7 @@ public class BenchController : MonoBehaviour {
 		GPUinfoText.text = "GPU: " + SystemInfo.graphicsDeviceName;
 		// Unity reports systemMemorySize in megabytes, so 16384 shows as "16GB" after dividing by
 		// 1000 and rounding.
-		RAMinfoText.text = "RAM: " + ((float)SystemInfo.systemMemorySize / 1000.0f).ToString("F0") + "GB";
+		RAMinfoText.text = "RAM: " + (SystemInfo.systemMemorySize / 1000.0f).ToString("F0") + "GB";
 		OSinfoText.text = "OS: " + SystemInfo.operatingSystem;
 	}
 
