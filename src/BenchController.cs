@@ -346,9 +346,8 @@ public class BenchController : MonoBehaviour {
 
 	public void UpdateProgressBar(float percent, string text) {
 		Vector3 newScale = Vector3.one;
-		newScale.x = percent;
 		// localScale.x is used as the bar fill, so values are clamped to the 0 to 1 range.
-		newScale.x = Mathf.Clamp01(newScale.x);
+		newScale.x = Mathf.Clamp01(percent);
 		colorBar.localScale = newScale;
 		progressTxt.text = text;
     }
