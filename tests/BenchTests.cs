@@ -78,7 +78,7 @@ public class BenchTests {
 		int total = 0;
 		for (int x = 0 ; x < 3 ; x++) {
 			Assert.EndsWith(" ms", bench.timeTexts[x].text);
-			int triangles = int.Parse(bench.drawCallTexts[x].text.Replace(" calls to GPU", "")) * 19800;
+			int triangles = int.Parse(bench.drawCallTexts[x].text.Replace(" calls to GPU", "")) * bench.sphereTriangle;
 			Assert.True(triangles > 0);
 			Assert.Equal((triangles / 1000000.0f).ToString("F3") + "M triangles", bench.polycountTexts[x].text);
 			total += triangles;
